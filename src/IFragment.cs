@@ -1,0 +1,12 @@
+namespace SolmeNex.GraphQL.Client
+{
+    using Newtonsoft.Json;
+
+    public interface IFragment
+    {
+        /// <summary>
+        /// Receives the JSON token that nested fragments are built from.
+        /// </summary>
+        void CovertNestedFragments(Newtonsoft.Json.Linq.JToken json);
+    }
+}
