@@ -141,7 +141,7 @@ namespace SolmeNex.GraphQL.Client
                     // should never take more than one retry, but if it did, dont overhwhelm anything with extra logging
                     Interlocked.Increment(ref asyncAccessViolations);
                 }
-                if (anyRequest.requestType == RequestType.Mutation)
+                if (anyRequest.requestType == RequestType.mutation)
                 {
                     this.externalEvents.LogVerbose(string.Format("Mutation {0} is in progress. Waiting until next frame...", anyRequest.GetType()));
 

@@ -24,6 +24,7 @@ namespace SolmeNex.GraphQL.Client
 
         public override void PerformRequest()
         {
+            ++attemptsPerformed;
             performRequestCalled?.Invoke(this);
         }
         public override IGraphQLOperation GetCodeGenInfo()

@@ -26,6 +26,7 @@ namespace SolmeNex.GraphQL.Client
 
         public override void PerformRequest()
         {
+            ++attemptsPerformed;
             performRequestCalled?.Invoke(this);
         }
 
