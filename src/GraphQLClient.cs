@@ -433,7 +433,7 @@ namespace SolmeNex.GraphQL.Client
                 // We only want to handle this on the main thread, since changes to local player might need to be synchonized taking place on the Main Thread.
                 await WaitUntilRequestQueueIsResumed(request.cancellationToken, request.GetType().ToString());
 
-                string dataString = ClientExtensions.ExtractDataStringFromResponse(mutateTask.Result.InitialResponse);
+                string dataString = ClientExtensions.ExtractDataStringFromResponse((await mutateTask).InitialResponse);
                 request.RegisterRawResponseData(dataString);
                 var resultObject = ClientExtensions.ProcessModel(dataString, typeof(T));
 
