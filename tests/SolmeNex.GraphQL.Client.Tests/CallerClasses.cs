@@ -39,6 +39,98 @@ namespace SolmeNex.GraphQL.Client.Tests
         }
     }
 
+    /// <summary>
+    /// Converts the item it receives to its name in capitals.
+    /// </summary>
+    public class ConvertingItemRequest : ItemRequest, IRequestWithResultConversion<Item, string>
+    {
+        public ConvertingItemRequest(string id) : base(id)
+        {
+        }
+
+        public Task<string> ConvertResponseModel(Item backendModel)
+        {
+            return Task.FromResult(backendModel.name.ToUpperInvariant());
+        }
+    }
+
+    [ExclusiveFetchRequest]
+    public class ExclusiveItemRequest : ItemRequest
+    {
+        public ExclusiveItemRequest(string id) : base(id)
+        {
+        }
+    }
+
+    /// <summary>
+    /// Asks for 100 ms, which the client raises to its minimum.
+    /// </summary>
+    public class QuickTimeoutItemRequest : ItemRequest
+    {
+        public QuickTimeoutItemRequest(string id) : base(id)
+        {
+        }
+
+        public override int GetTimeoutMs()
+        {
+            return 100;
+        }
+    }
+
+    public class SetItemMutation : GraphQLMutationOperation
+    {
+        public override ulong GetPersistedQueryID()
+        {
+            return 5151;
+        }
+
+        public override List<string> GetVariableNames()
+        {
+            return new List<string> { "data" };
+        }
+    }
+
+    public class ItemInput : IGraphQLInputSupportsClientMutationId
+    {
+        public string name;
+
+        public string ClientMutationId { get; set; }
+
+        public IDictionary<string, object> GetParams()
+        {
+            return new Dictionary<string, object> { { "name", name }, { "client_mutation_id", ClientMutationId } };
+        }
+    }
+
+    public class PlainInput : IGraphQLInputObject
+    {
+        public string name;
+
+        public IDictionary<string, object> GetParams()
+        {
+            return new Dictionary<string, object> { { "name", name } };
+        }
+    }
+
+    public class SetItemRequest : MutationRequest<ItemInput>, IRequestWithResultConversion<Item, string>
+    {
+        public SetItemRequest(string name) : base(new SetItemMutation(), new ItemInput { name = name })
+        {
+        }
+
+        public Task<string> ConvertResponseModel(Item backendModel)
+        {
+            return Task.FromResult(backendModel.name.ToUpperInvariant());
+        }
+    }
+
+    public class PlainSetItemRequest : MutationRequest<PlainInput>
+    {
+        public PlainSetItemRequest(string name) : base(new SetItemMutation(), new PlainInput { name = name })
+        {
+        }
+    }
+
     public class Item : GraphQLModel
     {
         [JsonProperty("id")]
@@ -70,7 +162,9 @@ namespace SolmeNex.GraphQL.Client.Tests
         /// <summary>
         /// One value for the whole suite: HttpRequestManager keeps the first for the process.
         /// </summary>
-        public const int MinRequestTimeoutMs = 500;
+        public const int MinRequestTimeoutMs = 1000;
+
+        public const string ItemJson = "{\"data\": {\"id\": \"7\", \"name\": \"Ada\"}}";
 
         public static GraphQLClient CreateClient(TestBackend backend, RecordingLogger logger, bool online = true)
         {
@@ -84,16 +178,24 @@ namespace SolmeNex.GraphQL.Client.Tests
         }
 
         /// <summary>
-        /// Calls Update each frame until the task ends, for at most 8 seconds.
+        /// Calls Update each frame until done is true or maxMs have passed.
         /// </summary>
-        public static async Task<T> Pump<T>(GraphQLClient client, Task<T> task, int maxMs = 8000)
+        public static async Task Pump(GraphQLClient client, Func<bool> done, int maxMs)
         {
             var watch = Stopwatch.StartNew();
-            while (!task.IsCompleted && watch.ElapsedMilliseconds < maxMs)
+            while (!done() && watch.ElapsedMilliseconds < maxMs)
             {
                 client.Update(0.016f);
                 await Task.Delay(10);
             }
+        }
+
+        /// <summary>
+        /// Calls Update each frame until the task ends, for at most 8 seconds.
+        /// </summary>
+        public static async Task<T> Pump<T>(GraphQLClient client, Task<T> task)
+        {
+            await Pump(client, () => task.IsCompleted, 8000);
             Assert.True(task.IsCompleted, "the request did not end in time");
             return await task;
         }
