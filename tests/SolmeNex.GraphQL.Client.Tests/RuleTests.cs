@@ -29,29 +29,23 @@ namespace SolmeNex.GraphQL.Client.Tests
             Assert.Equal("m (error code: 0, trace ID: )", plain.Message);
         }
 
-        public enum Color
-        {
-            Red,
-            Green,
-        }
-
         [Fact]
         public void Convert4JsonNamesEnumsExpandsInputObjectsAndListItemsButPassesArraysWhole()
         {
-            var array = new[] { Color.Red };
+            var array = new[] { Shade.Light };
             var converted = GraphQLUtils.Convert4Json(new Dictionary<string, object>
             {
-                { "color", Color.Green },
+                { "shade", Shade.Dark },
                 { "input", new PlainInput { name = "n" } },
-                { "list", new List<object> { Color.Red, new PlainInput { name = "l" } } },
+                { "list", new List<object> { Shade.Light, new PlainInput { name = "l" } } },
                 { "array", array },
                 { "none", null },
             });
 
-            Assert.Equal("Green", converted["color"]);
+            Assert.Equal("Dark", converted["shade"]);
             Assert.Equal("n", ((IDictionary<string, object>)converted["input"])["name"]);
             var list = (List<object>)converted["list"];
-            Assert.Equal("Red", list[0]);
+            Assert.Equal("Light", list[0]);
             Assert.Equal("l", ((IDictionary<string, object>)list[1])["name"]);
             Assert.Same(array, converted["array"]);
             Assert.Null(converted["none"]);
