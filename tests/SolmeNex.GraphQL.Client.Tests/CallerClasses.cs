@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using SolmeNex.GraphQL.ClientInterface;
@@ -160,15 +161,24 @@ namespace SolmeNex.GraphQL.Client.Tests
     public static class Caller
     {
         /// <summary>
+        /// The test host blocks pool threads of its own; with few cores the client's timers and
+        /// continuations would otherwise wait for the pool to grow.
+        /// </summary>
+        static Caller()
+        {
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
+        /// <summary>
         /// One value for the whole suite: HttpRequestManager keeps the first for the process.
         /// </summary>
         public const int MinRequestTimeoutMs = 1000;
 
         public const string ItemJson = "{\"data\": {\"id\": \"7\", \"name\": \"Ada\"}}";
 
-        public static GraphQLClient CreateClient(TestBackend backend, RecordingLogger logger, bool online = true)
+        public static GraphQLClient CreateClient(TestBackend backend, RecordingLogger logger, bool online = true, int minRequestTimeoutMs = MinRequestTimeoutMs)
         {
-            var client = new GraphQLClient(MinRequestTimeoutMs);
+            var client = new GraphQLClient(minRequestTimeoutMs);
             ((IGraphQLClient)client).Initialize(backend.endpoint, "token-1", new Dictionary<string, string> { { "X-App", "one" } }, logger);
             if (online)
             {
@@ -198,6 +208,21 @@ namespace SolmeNex.GraphQL.Client.Tests
             await Pump(client, () => task.IsCompleted, 8000);
             Assert.True(task.IsCompleted, "the request did not end in time");
             return await task;
+        }
+
+        /// <summary>
+        /// Pumps the task to its end and checks that it timed out: the client's own timer gives a
+        /// TimeoutException, the HTTP timeout, which the client sets to the same minimum, the
+        /// library's connectivity GraphQLException (wrapped on the query path). Either may fire first.
+        /// </summary>
+        public static async Task AssertTimesOut<T>(GraphQLClient client, Task<T> task)
+        {
+            var exception = await Record.ExceptionAsync(() => Pump(client, task));
+            if (exception is AggregateException aggregate)
+            {
+                exception = aggregate.InnerException;
+            }
+            Assert.True(exception is TimeoutException || exception is GraphQLException, "not a timeout: " + exception);
         }
     }
 }

@@ -60,7 +60,7 @@ namespace SolmeNex.GraphQL.Client.Tests
                 var client = Caller.CreateClient(backend, new RecordingLogger());
                 var request = new SetItemRequest("Ada");
 
-                await Assert.ThrowsAnyAsync<GraphQLException>(() => Caller.Pump(client, client.Mutate<Item>(request)));
+                await Caller.AssertTimesOut(client, client.Mutate<Item>(request));
 
                 Assert.Equal(3, backend.received.Count);
                 Assert.Equal(3, request.attemptsPerformed);
@@ -75,7 +75,7 @@ namespace SolmeNex.GraphQL.Client.Tests
             using (var failing = new TestBackend("{\"errors\": [{\"message\": \"refused\", \"code\": 100}]}"))
             {
                 var slowClient = Caller.CreateClient(slow, new RecordingLogger());
-                await Assert.ThrowsAnyAsync<GraphQLException>(() => Caller.Pump(slowClient, slowClient.Mutate<Item>(new PlainSetItemRequest("Ada"))));
+                await Caller.AssertTimesOut(slowClient, slowClient.Mutate<Item>(new PlainSetItemRequest("Ada")));
                 Assert.Single(slow.received);
 
                 var failingClient = Caller.CreateClient(failing, new RecordingLogger());
