@@ -52,27 +52,24 @@ namespace SolmeNex.GraphQL.Client.Stubs.Backend
                 return new JsonObject { ["error"] = Error("An access token is required to request this resource.", 190) };
             }
 
-            lock (records)
+            if (variables["data"] is JsonObject data)
             {
-                if (variables["data"] is JsonObject data)
+                var clientMutationId = data["client_mutation_id"]?.DeepClone();
+                var record = (JsonObject)data.DeepClone();
+                record.Remove("client_mutation_id");
+                records[record["id"]?.ToString() ?? string.Empty] = record;
+                return new JsonObject
                 {
-                    var clientMutationId = data["client_mutation_id"]?.DeepClone();
-                    var record = (JsonObject)data.DeepClone();
-                    record.Remove("client_mutation_id");
-                    records[record["id"]?.ToString() ?? string.Empty] = record;
-                    return new JsonObject
-                    {
-                        ["data"] = new JsonObject { ["record"] = record.DeepClone(), ["client_mutation_id"] = clientMutationId },
-                    };
-                }
-
-                string id = variables["id"]?.ToString() ?? string.Empty;
-                if (!records.TryGetValue(id, out var found))
-                {
-                    return new JsonObject { ["errors"] = new JsonArray(Error($"No record with id {id}", 100)) };
-                }
-                return new JsonObject { ["data"] = new JsonObject { ["record"] = found.DeepClone() } };
+                    ["data"] = new JsonObject { ["record"] = record.DeepClone(), ["client_mutation_id"] = clientMutationId },
+                };
             }
+
+            string id = variables["id"]?.ToString() ?? string.Empty;
+            if (!records.TryGetValue(id, out var found))
+            {
+                return new JsonObject { ["errors"] = new JsonArray(Error($"No record with id {id}", 100)) };
+            }
+            return new JsonObject { ["data"] = new JsonObject { ["record"] = found.DeepClone() } };
         }
 
         private static JsonObject Error(string message, int code)

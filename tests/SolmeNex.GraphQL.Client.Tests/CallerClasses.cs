@@ -64,7 +64,7 @@ namespace SolmeNex.GraphQL.Client.Tests
     }
 
     /// <summary>
-    /// Asks for 100 ms, which the client raises to its minimum.
+    /// Asks for 100 ms, which a client with a higher minimum raises to it.
     /// </summary>
     public class QuickTimeoutItemRequest : ItemRequest
     {
