@@ -47,6 +47,11 @@ namespace SolmeNex.GraphQL.Client
             // The whole response body is parsed first, so a malformed body fails here as a parse
             // exception before any error field is checked.
             var responsePayload = ProcessModel<ResponsePayload>(response.data);
+            // An empty or "null" body reads as no payload, which is a parse failure too.
+            if (responsePayload == null)
+            {
+                throw new GraphQLResponseParseException(response.data, null);
+            }
 
             // A single top-level error takes precedence over the errors list and over any data
             // that came with it.

@@ -274,9 +274,11 @@ namespace SolmeNex.GraphQL.Client
                 Task timeoutTask = Task.Delay(timeoutMs);
                 // Whichever finishes first decides the outcome. On suspend or timeout the HTTP
                 // task is abandoned, not cancelled.
-                Task completedTask = await Task.WhenAny(queryTask, gameActiveTask.Task, timeoutTask);
+                // The source is read once: a resume may replace it before this method goes on.
+                Task suspendedTask = gameActiveTask.Task;
+                Task completedTask = await Task.WhenAny(queryTask, suspendedTask, timeoutTask);
 
-                if (completedTask == gameActiveTask.Task)
+                if (completedTask == suspendedTask)
                 {
                     throw new ApplicationSuspendedException($"Query {request.GetType()} was cancelled after the application was suspended.");
                 }
@@ -326,7 +328,24 @@ namespace SolmeNex.GraphQL.Client
                 request.RegisterException(e);
                 request.SetRequestState(RequestState.Waiting);
                 LogRequestState(request.requestId, request.requestState);
-                await WaitUntilRequestQueueIsResumed(request.cancellationToken, request.GetType().ToString());
+                try
+                {
+                    await WaitUntilRequestQueueIsResumed(request.cancellationToken, request.GetType().ToString());
+                }
+                catch (OperationCanceledException cancelled)
+                {
+                    // Cancelled while waiting to retry: the query fails, as in the catch below.
+                    request.RegisterException(cancelled);
+                    mainThreadExecutor.RunOnMainThread(() =>
+                    {
+                        externalEvents.LogInfo(cancelled);
+                        request.performRequestCalled -= this.InternalQueryData<TBackend>;
+                        request.taskCompletionSource.TrySetException(cancelled);
+                        externalEvents.OnRequestFailed(request);
+                        CleanupRequest(request.requestId, request);
+                    });
+                    return;
+                }
                 await Task.Delay(TimeToWaitBeforeRetryProcessMs);
                 // The retry calls PerformRequest directly, without going through the queue. The id
                 // stays in inProgressRequests the whole time.
@@ -415,9 +434,11 @@ namespace SolmeNex.GraphQL.Client
                 // Apply minimum timeout
                 int timeoutMs = GetEffectiveTimeoutMs(request.GetTimeoutMs());
                 Task timeoutTask = Task.Delay(timeoutMs);
-                Task completedTask = await Task.WhenAny(mutateTask, gameActiveTask.Task, timeoutTask);
+                // The source is read once: a resume may replace it before this method goes on.
+                Task suspendedTask = gameActiveTask.Task;
+                Task completedTask = await Task.WhenAny(mutateTask, suspendedTask, timeoutTask);
 
-                if (completedTask == gameActiveTask.Task)
+                if (completedTask == suspendedTask)
                 {
                     throw new ApplicationSuspendedException($"Mutate operation {request.GetType()} was cancelled after the application was suspended.");
                 }
@@ -483,7 +504,16 @@ namespace SolmeNex.GraphQL.Client
                 request.RegisterException(e);
                 request.SetRequestState(RequestState.Waiting);
                 LogRequestState(request.requestId, request.requestState);
-                await WaitUntilRequestQueueIsResumed(request.cancellationToken, request.GetType().ToString());
+                try
+                {
+                    await WaitUntilRequestQueueIsResumed(request.cancellationToken, request.GetType().ToString());
+                }
+                catch (OperationCanceledException cancelled)
+                {
+                    // Cancelled while waiting to retry: the mutation fails and frees the queue.
+                    this.ErrorOutMutation<T>(request, cancelled);
+                    return;
+                }
                 await Task.Delay(TimeToWaitBeforeRetryProcessMs);
                 // PerformRequest is expected to raise attemptsPerformed. Otherwise the cap above
                 // never takes effect.
@@ -534,7 +564,8 @@ namespace SolmeNex.GraphQL.Client
         {
             try {
                 Request result;
-                while (!this.pendingRequests.TryRemove(requestId, out result))
+                // An entry that an earlier cleanup of the same request removed is not waited for.
+                while (!this.pendingRequests.TryRemove(requestId, out result) && this.pendingRequests.ContainsKey(requestId))
                 {
                     // should never take more than one retry, but if it did, dont overhwhelm anything with extra logging
                     // we purposely log really slowly on the cleanup, because the next access violation will likely be the one that we see in the log.

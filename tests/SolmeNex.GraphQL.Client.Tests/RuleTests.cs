@@ -83,5 +83,26 @@ namespace SolmeNex.GraphQL.Client.Tests
                 Assert.Single(failing.received);
             }
         }
+
+        [Fact]
+        public async Task MutationPerformedTwiceAndFailedTwiceIsCleanedUp()
+        {
+            var release = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using (var backend = new TestBackend(async request => { await release.Task; return "{\"errors\": [{\"message\": \"refused\", \"code\": 100}]}"; }))
+            {
+                var client = Caller.CreateClient(backend, new RecordingLogger());
+                var request = new SetItemRequest("Ada");
+                Task<Item> task = client.Mutate<Item>(request);
+                await Caller.Pump(client, () => backend.received.Count == 1, 2000);
+                // A system callback sends the mutation a second time while the first is in flight.
+                request.PerformRequest();
+                await Caller.Pump(client, () => backend.received.Count == 2, 2000);
+                release.SetResult(true);
+
+                await Assert.ThrowsAsync<GraphQLRequestException>(() => Caller.Pump(client, task));
+                await Caller.Pump(client, () => false, 500);
+                Assert.Equal(RequestState.ProcessingCleanupComplete, request.requestState);
+            }
+        }
     }
 }
