@@ -96,8 +96,8 @@ namespace SolmeNex.GraphQL.Client
         }
 
         /// <summary>
-        /// The sync callback receives only the initial response; PostResponse calls only the async
-        /// callback.
+        /// The sync callback receives only the initial response, whether it is set before or after
+        /// that response arrives.
         /// </summary>
         public void SetResponseCallback(System.Action<GraphQLResponse> callback)
         {
@@ -129,6 +129,7 @@ namespace SolmeNex.GraphQL.Client
             {
                InitialResponse = response;
                response.type = INITIAL;
+               _responseCallbackSync?.Invoke(response);
             }
             else
             {

@@ -112,7 +112,7 @@ namespace SolmeNex.GraphQL.Client
 
         /// <summary>
         /// Async void, so exceptions thrown here are not seen by ExecuteAsync's caller. The loop
-        /// reconnects until the query is cancelled.
+        /// reconnects until the query is cancelled or a connection times out.
         /// </summary>
         private async void ReadFromStream(GraphQLLiveQuery liveQuery, GraphQLResponseStream responseStream, MinimalMainThreadExecutor MinimalMainThreadExecutor)
         {
@@ -169,38 +169,41 @@ namespace SolmeNex.GraphQL.Client
                                         total_len += len;
                                         try
                                         {
-                                            // A line is emitted only when a read chunk ends
-                                            // exactly on CRLF; one chunk holding several lines
-                                            // goes out as a single response.
+                                            // Lines are emitted when a read chunk ends on CRLF;
+                                            // each line the chunk holds goes out on its own.
                                             if (!liveQuery.Cancelled && total_len > 1 && b[total_len - 2] == '\r' && b[total_len - 1] == '\n')
                                             {
-                                                string line = b.ToString();
+                                                string[] lines = b.ToString(0, total_len - 2).Split(new[] { "\r\n" }, StringSplitOptions.None);
                                                 b.Clear();
-                                                // Counted in chars, not bytes.
-                                                int size = total_len; // measured in chars for 2 bytes per char for UTF-16
                                                 total_len = 0;
+                                                foreach (string part in lines)
+                                                {
+                                                    string line = part + "\r\n";
+                                                    // Counted in chars, not bytes.
+                                                    int size = line.Length; // measured in chars for 2 bytes per char for UTF-16
 
-                                                // A bare CRLF is a heartbeat; it is counted, not
-                                                // delivered.
-                                                if (string.IsNullOrWhiteSpace(line))
-                                                {
-                                                    // Store the count for the heartbeat
-                                                    HeartbeatCount++;
-                                                    continue;
-                                                }
+                                                    // A bare CRLF is a heartbeat; it is counted, not
+                                                    // delivered.
+                                                    if (string.IsNullOrWhiteSpace(line))
+                                                    {
+                                                        // Store the count for the heartbeat
+                                                        HeartbeatCount++;
+                                                        continue;
+                                                    }
 
-                                                // latency.Milliseconds is only the milliseconds part
-                                                // of the TimeSpan (0–999), not the total.
-                                                var resp = new GraphQLResponse { data = line, queryName = liveQuery.operationName, size = size, latency = latency.Milliseconds };
-                                                if (MinimalMainThreadExecutor != null)
-                                                {
-                                                    // With an executor, delivery waits until its owner
-                                                    // calls RunPendingActions.
-                                                    MinimalMainThreadExecutor.RunOnMainThread(() => responseStream.PostResponse(resp));
-                                                }
-                                                else
-                                                {
-                                                    responseStream.PostResponse(resp);
+                                                    // latency.Milliseconds is only the milliseconds part
+                                                    // of the TimeSpan (0–999), not the total.
+                                                    var resp = new GraphQLResponse { data = line, queryName = liveQuery.operationName, size = size, latency = latency.Milliseconds };
+                                                    if (MinimalMainThreadExecutor != null)
+                                                    {
+                                                        // With an executor, delivery waits until its owner
+                                                        // calls RunPendingActions.
+                                                        MinimalMainThreadExecutor.RunOnMainThread(() => responseStream.PostResponse(resp));
+                                                    }
+                                                    else
+                                                    {
+                                                        responseStream.PostResponse(resp);
+                                                    }
                                                 }
                                             }
                                         }
@@ -221,8 +224,10 @@ namespace SolmeNex.GraphQL.Client
                 }
                 catch (System.Threading.Tasks.TaskCanceledException)
                 {
-                    // A timeout stops reconnecting; the exception escapes the async void method.
-                    throw new GraphQLConnectivityException("Timed out waiting for response for live query " + liveQuery.operationName);
+                    // A timeout stops reconnecting. Nothing awaits this method, so the failure is
+                    // logged instead of thrown.
+                    logger.LogError(new GraphQLConnectivityException("Timed out waiting for response for live query " + liveQuery.operationName));
+                    return;
                 }
                 catch (ObjectDisposedException)
                 {

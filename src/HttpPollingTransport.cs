@@ -88,7 +88,18 @@ namespace SolmeNex.GraphQL.Client
             var lastResponse = operation.InitialResponse;
             while (!liveQuery.Cancelled)
             {
-                var resp = await httpTransport.ExecuteAsync(liveQuery, executor);
+                GraphQLResponseStream resp;
+                try
+                {
+                    resp = await httpTransport.ExecuteAsync(liveQuery, executor);
+                }
+                catch (Exception)
+                {
+                    // Nothing awaits this method, so a failed poll is dropped and the next one
+                    // tries again.
+                    await Task.Delay(liveQuery.PollingInterval);
+                    continue;
+                }
                 TOTAL_NUM_POLL_REQUESTS++;
                 // Only a change in data or error is posted; an identical result is dropped,
                 // whatever its size or latency.

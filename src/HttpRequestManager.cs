@@ -511,7 +511,14 @@ namespace SolmeNex.GraphQL.Client
                 if (response.IsSuccessStatusCode)
                 {
                     var resultTask = response.Content.ReadAsByteArrayAsync();
-                    result = await resultTask;
+                    try
+                    {
+                        result = await resultTask;
+                    }
+                    catch (Exception)
+                    {
+                        // A failed read is handed to the callback by the check below.
+                    }
 
                     if (resultTask.IsCanceled || resultTask.IsFaulted)
                     {
