@@ -191,9 +191,7 @@ namespace SolmeNex.GraphQL.Client
                                                         continue;
                                                     }
 
-                                                    // latency.Milliseconds is only the milliseconds part
-                                                    // of the TimeSpan (0–999), not the total.
-                                                    var resp = new GraphQLResponse { data = line, queryName = liveQuery.operationName, size = size, latency = latency.Milliseconds };
+                                                    var resp = new GraphQLResponse { data = line, queryName = liveQuery.operationName, size = size, latency = (float)latency.TotalMilliseconds };
                                                     if (MinimalMainThreadExecutor != null)
                                                     {
                                                         // With an executor, delivery waits until its owner
@@ -209,8 +207,9 @@ namespace SolmeNex.GraphQL.Client
                                         }
                                         catch (Exception ex)
                                         {
+                                            // Nothing awaits this method, so a line that fails is logged
+                                            // and the stream is read on.
                                             logger.LogError(ex.Message + ex.StackTrace);
-                                            throw;
                                         }
                                     }
                                 }
