@@ -234,7 +234,7 @@ namespace SolmeNex.GraphQL.Client
             if (!typeof(IRequestWithResultConversion<TBackend, TFrontend>).IsAssignableFrom(requestBase.GetType()))
                 throw new ArgumentException($"Input parameter type {requestBase.GetType()} did not implement IRequestWithResultConversion");
 
-            TBackend result = await ((IGraphQLClient)this).Query<TBackend>(requestBase);
+            TBackend result = await Query<TBackend>(requestBase);
             var query = requestBase as QueryRequest;
             IRequestWithResultConversion<TBackend, TFrontend> conversion = requestBase as IRequestWithResultConversion<TBackend, TFrontend>;
             // Conversion waits while the queue is paused or the app is suspended, the same as
@@ -398,7 +398,7 @@ namespace SolmeNex.GraphQL.Client
             if (!typeof(IRequestWithResultConversion<TBackend, TFrontend>).IsAssignableFrom(requestBase.GetType()))
                 throw new ArgumentException($"Input parameter type {requestBase.GetType()} did not implement IRequestWithResultConversion");
 
-            TBackend result = await ((IGraphQLClient)this).Mutate<TBackend>(requestBase);
+            TBackend result = await Mutate<TBackend>(requestBase);
             var query = requestBase as MutationRequest;
             IRequestWithResultConversion<TBackend, TFrontend> conversion = requestBase as IRequestWithResultConversion<TBackend, TFrontend>;
             await WaitUntilRequestQueueIsResumed(query.cancellationToken, query.GetType().ToString());
@@ -420,13 +420,11 @@ namespace SolmeNex.GraphQL.Client
                     throw new OfflineException($"Query {request.GetType()} could not be processed as we are not online, and forceRequestWhenOffline is false.");
                 }
 
-                IDictionary<string, object> vars = request.mutation.GetParams();
-
                 var graphqlMutation = new GraphQLMutation
                 {
                     docId = request.mutation.GetPersistedQueryID().ToString(),
                     operationName = request.mutation.GetType().Name,
-                    variables = vars
+                    variables = request.mutation.GetParams()
                 };
 
                 Task<GraphQLResponseStream> mutateTask = ExecuteAsync(graphqlMutation);
@@ -586,14 +584,12 @@ namespace SolmeNex.GraphQL.Client
 
         private async Task WaitUntilRequestQueueIsResumed(CancellationToken cancellationToken, string operationType)
         {
-            long pauseTickCounter = 0;
             // Polls every 1500 ms. Cancellation is checked only after each delay, so a cancel can
             // take up to 1.5 s to be noticed.
             while (requestQueuePaused || applicationSuspended)
             {
                 await Task.Delay(RequestQueuePausedRetryDelayMs);
                 cancellationToken.ThrowIfCancellationRequested();
-                ++pauseTickCounter;
             }
         }
 
