@@ -399,9 +399,9 @@ namespace SolmeNex.GraphQL.Client
                 throw new ArgumentException($"Input parameter type {requestBase.GetType()} did not implement IRequestWithResultConversion");
 
             TBackend result = await Mutate<TBackend>(requestBase);
-            var query = requestBase as MutationRequest;
+            var mutation = requestBase as MutationRequest;
             IRequestWithResultConversion<TBackend, TFrontend> conversion = requestBase as IRequestWithResultConversion<TBackend, TFrontend>;
-            await WaitUntilRequestQueueIsResumed(query.cancellationToken, query.GetType().ToString());
+            await WaitUntilRequestQueueIsResumed(mutation.cancellationToken, mutation.GetType().ToString());
             return await conversion.ConvertResponseModel(result);
         }
 
