@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SolmeNex.GraphQL.ClientInterface;
 
 namespace SolmeNex.GraphQL.Client
 {
@@ -108,7 +109,7 @@ namespace SolmeNex.GraphQL.Client
             var ex = new GraphQLRequestException(errorCode, message);
             // This one code maps to the rate-limit subtype, so callers can catch it separately
             // from other request errors.
-            if ((int)ex.graphErrorCode == 1675004)
+            if (ex.graphErrorCode == GraphErrorCode.RateLimitExceeded)
             {
                 return new GraphQLRequestExceptionRateLimitExceeded(errorCode, message);
             }
