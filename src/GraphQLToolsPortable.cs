@@ -44,7 +44,7 @@ namespace SolmeNex.GraphQL.Client
             if (list == null) {
                 return null;
             }
-            return list.Select(x => (I) (object) x ).ToList();
+            return list.Select(x => (I) x ).ToList();
         }
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {

@@ -67,7 +67,7 @@ namespace SolmeNex.GraphQL.Client
             // Input objects become their own parameter dictionaries, so nesting is converted
             // recursively.
             if (item is IGraphQLInputObject) {
-                return (item as IGraphQLInputObject).GetParams() as IDictionary<string, object>;
+                return (item as IGraphQLInputObject).GetParams();
             }
             else if (item is Enum) {
                 return item.ToString();
