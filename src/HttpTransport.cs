@@ -67,8 +67,8 @@ namespace SolmeNex.GraphQL.Client
 
         private HttpRequestMessage GetHttpRequest(GraphQLRequest graphQLRequest)
         {
-            var acceptTypeForFileUpload = HttpHeaderConstants.APPLICATION_JSON;
-            var acceptTypeForMessage = HttpHeaderConstants.APPLICATION_X_WWW_FORM_URLENCODED;
+            var acceptType = HttpHeaderConstants.APPLICATION_JSON;
+            var contentTypeForMessage = HttpHeaderConstants.APPLICATION_X_WWW_FORM_URLENCODED;
 
             // A reference is taken once so that a concurrent replacement of the dictionary does
             // not mix two header sets.
@@ -85,7 +85,7 @@ namespace SolmeNex.GraphQL.Client
                 }
                 request.Content = multiPartContent;
 
-                request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(acceptTypeForFileUpload));
+                request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue(acceptType));
 
                 foreach (var customHeader in customHeadersCopy.Keys)
                 {
@@ -102,8 +102,8 @@ namespace SolmeNex.GraphQL.Client
                 byte[] bytes = new byte[1];
                 // These arguments are passed as accept then content type, so the request accepts
                 // JSON and its body is marked form-urlencoded.
-                var request = http_.CreateByteArrayRequest(HttpMethod.Post, GetFullURL(graphQLRequest), acceptTypeForFileUpload,
-                    acceptTypeForMessage, bytes);
+                var request = http_.CreateByteArrayRequest(HttpMethod.Post, GetFullURL(graphQLRequest), acceptType,
+                    contentTypeForMessage, bytes);
 
                 foreach (var customHeader in customHeadersCopy.Keys)
                 {
