@@ -241,8 +241,8 @@ namespace SolmeNex.GraphQL.Client
             try
             {
                 // DNS failures are swallowed; with no addresses found the state becomes ERROR_DNS.
-                var added = await Dns.GetHostAddressesAsync(FAST_FALLBACK_TEST_HOST);
-                foreach (var ip in added)
+                var addresses = await Dns.GetHostAddressesAsync(FAST_FALLBACK_TEST_HOST);
+                foreach (var ip in addresses)
                 {
                     if (ipv4 == null && ip.AddressFamily == AddressFamily.InterNetwork)
                     {
