@@ -59,11 +59,11 @@ namespace SolmeNex.GraphQL.Client
         /// Only GraphQLLiveQuery requests are accepted; the cast throws for any other kind. Reading
         /// starts in the background and the stream is returned at once.
         /// </summary>
-        public async Task<GraphQLResponseStream> ExecuteAsync(GraphQLRequest graphQLRequest, MinimalMainThreadExecutor MinimalMainThreadExecutor)
+        public async Task<GraphQLResponseStream> ExecuteAsync(GraphQLRequest graphQLRequest, MinimalMainThreadExecutor mainThreadExecutor)
         {
             var request = (GraphQLLiveQuery)graphQLRequest;
             GraphQLResponseStream responseStream = new GraphQLResponseStream();
-            ReadFromStream(request, responseStream, MinimalMainThreadExecutor);
+            ReadFromStream(request, responseStream, mainThreadExecutor);
 
             await Task.Run(() => { });
             return responseStream;
@@ -114,12 +114,12 @@ namespace SolmeNex.GraphQL.Client
         /// Async void, so exceptions thrown here are not seen by ExecuteAsync's caller. The loop
         /// reconnects until the query is cancelled or a connection times out.
         /// </summary>
-        private async void ReadFromStream(GraphQLLiveQuery liveQuery, GraphQLResponseStream responseStream, MinimalMainThreadExecutor MinimalMainThreadExecutor)
+        private async void ReadFromStream(GraphQLLiveQuery liveQuery, GraphQLResponseStream responseStream, MinimalMainThreadExecutor mainThreadExecutor)
         {
             // Adjust buffer values depending on expected query
             char[] buf = new char[BUFF_SIZE];
             int total_len = 0;
-            var b = new StringBuilder();
+            var lineBuffer = new StringBuilder();
 
             liveQuery.TokenSource = new CancellationTokenSource();
             var sampleRequest = GetHttpRequest(liveQuery);
@@ -128,7 +128,7 @@ namespace SolmeNex.GraphQL.Client
 
             while (!liveQuery.Cancelled)
             {
-                b.Clear();
+                lineBuffer.Clear();
                 total_len = 0;
 
                 // A fresh message every time, because an HttpRequestMessage cannot be sent twice.
@@ -165,16 +165,16 @@ namespace SolmeNex.GraphQL.Client
                                             break;
                                         }
 
-                                        b.Append(buf, 0, len);
+                                        lineBuffer.Append(buf, 0, len);
                                         total_len += len;
                                         try
                                         {
                                             // Lines are emitted when a read chunk ends on CRLF;
                                             // each line the chunk holds goes out on its own.
-                                            if (!liveQuery.Cancelled && total_len > 1 && b[total_len - 2] == '\r' && b[total_len - 1] == '\n')
+                                            if (!liveQuery.Cancelled && total_len > 1 && lineBuffer[total_len - 2] == '\r' && lineBuffer[total_len - 1] == '\n')
                                             {
-                                                string[] lines = b.ToString(0, total_len - 2).Split(new[] { "\r\n" }, StringSplitOptions.None);
-                                                b.Clear();
+                                                string[] lines = lineBuffer.ToString(0, total_len - 2).Split(new[] { "\r\n" }, StringSplitOptions.None);
+                                                lineBuffer.Clear();
                                                 total_len = 0;
                                                 foreach (string part in lines)
                                                 {
@@ -192,11 +192,11 @@ namespace SolmeNex.GraphQL.Client
                                                     }
 
                                                     var resp = new GraphQLResponse { data = line, queryName = liveQuery.operationName, size = size, latency = (float)latency.TotalMilliseconds };
-                                                    if (MinimalMainThreadExecutor != null)
+                                                    if (mainThreadExecutor != null)
                                                     {
                                                         // With an executor, delivery waits until its owner
                                                         // calls RunPendingActions.
-                                                        MinimalMainThreadExecutor.RunOnMainThread(() => responseStream.PostResponse(resp));
+                                                        mainThreadExecutor.RunOnMainThread(() => responseStream.PostResponse(resp));
                                                     }
                                                     else
                                                     {

@@ -78,14 +78,14 @@ namespace SolmeNex.GraphQL.Client
             return resp;
         }
 
-        private async void StartHttpPollingAsync(GraphQLLiveQuery liveQuery, GraphQLResponseStream operation, MinimalMainThreadExecutor executor)
+        private async void StartHttpPollingAsync(GraphQLLiveQuery liveQuery, GraphQLResponseStream responseStream, MinimalMainThreadExecutor executor)
         {
             // The first poll waits one interval, because the initial response has already been
             // returned.
             await Task.Delay(liveQuery.PollingInterval);
             var httpTransport = GetHttpTransport(Endpoint, AccessToken, CustomAppHeaders);
 
-            var lastResponse = operation.InitialResponse;
+            var lastResponse = responseStream.InitialResponse;
             while (!liveQuery.Cancelled)
             {
                 GraphQLResponseStream resp;
@@ -105,7 +105,7 @@ namespace SolmeNex.GraphQL.Client
                 // whatever its size or latency.
                 if (!lastResponse.Equals(resp.InitialResponse))
                 {
-                    operation.PostResponse(resp.InitialResponse);
+                    responseStream.PostResponse(resp.InitialResponse);
                     lastResponse = resp.InitialResponse;
                 }
                 await Task.Delay(liveQuery.PollingInterval);
