@@ -335,15 +335,7 @@ namespace SolmeNex.GraphQL.Client
                 catch (OperationCanceledException cancelled)
                 {
                     // Cancelled while waiting to retry: the query fails, as in the catch below.
-                    request.RegisterException(cancelled);
-                    mainThreadExecutor.RunOnMainThread(() =>
-                    {
-                        externalEvents.LogInfo(cancelled);
-                        request.performRequestCalled -= this.InternalQueryData<TBackend>;
-                        request.taskCompletionSource.TrySetException(cancelled);
-                        externalEvents.OnRequestFailed(request);
-                        CleanupRequest(request.requestId, request);
-                    });
+                    this.ErrorOutQuery<TBackend>(request, cancelled);
                     return;
                 }
                 await Task.Delay(TimeToWaitBeforeRetryProcessMs);
@@ -353,16 +345,21 @@ namespace SolmeNex.GraphQL.Client
             }
             catch(Exception e)
             {
-                request.RegisterException(e);
-                mainThreadExecutor.RunOnMainThread(() =>
-                {
-                    externalEvents.LogInfo(e);
-                    request.performRequestCalled -= this.InternalQueryData<TBackend>;
-                    request.taskCompletionSource.TrySetException(e);
-                    externalEvents.OnRequestFailed(request);
-                    CleanupRequest(request.requestId, request);
-                });
+                this.ErrorOutQuery<TBackend>(request, e);
             }
+        }
+
+        private void ErrorOutQuery<TBackend>(QueryRequest request, Exception e) where TBackend : class, IGraphQLModel
+        {
+            request.RegisterException(e);
+            mainThreadExecutor.RunOnMainThread(() =>
+            {
+                externalEvents.LogInfo(e);
+                request.performRequestCalled -= this.InternalQueryData<TBackend>;
+                request.taskCompletionSource.TrySetException(e);
+                externalEvents.OnRequestFailed(request);
+                CleanupRequest(request.requestId, request);
+            });
         }
         #endregion
 
