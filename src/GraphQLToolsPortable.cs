@@ -10,7 +10,7 @@ namespace SolmeNex.GraphQL.Client
     /// <summary>
     /// Reads JSON as the concrete type T, for properties declared as an interface or base type.
     /// </summary>
-    public class ConcreteConverter<T> : global::Newtonsoft.Json.JsonConverter
+    public class ConcreteConverter<T> : JsonConverter
     {
         public override bool CanConvert(Type objectType)
         {
