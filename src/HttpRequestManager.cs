@@ -273,7 +273,7 @@ namespace SolmeNex.GraphQL.Client
                         using (var socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.IP))
                         {
                             var connectResult = socket.BeginConnect(ipv6, FAST_FALLBACK_TEST_PORT, null, socket);
-                            var tmpState = fastFallbackState.CHECKING;
+                            var probeState = fastFallbackState.CHECKING;
                             // Wait for connection to complete before calling EndSend or EndReceive
                             await Task.WhenAny(
                                 Task.Delay(FAST_FALLBACK_TEST_THRESHOLD_MS),
@@ -288,24 +288,24 @@ namespace SolmeNex.GraphQL.Client
                                         // IPv6 at all, so no binding override is needed.
                                         if (error.SocketErrorCode == SocketError.NetworkUnreachable)
                                         {
-                                            tmpState = fastFallbackState.NOT_REQUIRED_NO_IPV6;
+                                            probeState = fastFallbackState.NOT_REQUIRED_NO_IPV6;
                                         }
                                         else
                                         {
-                                            tmpState = fastFallbackState.IPV4;
+                                            probeState = fastFallbackState.IPV4;
                                         }
                                     }
                                     catch (Exception)
                                     {
-                                        tmpState = fastFallbackState.IPV4;
+                                        probeState = fastFallbackState.IPV4;
                                     }
                                 })
                             );
                             // The callback's error state wins; otherwise a socket that is not
                             // connected by the threshold counts as an IPv6 timeout.
-                            if (tmpState != fastFallbackState.CHECKING)
+                            if (probeState != fastFallbackState.CHECKING)
                             {
-                                fastFallback = tmpState;
+                                fastFallback = probeState;
                             }
                             else if (socket.Connected)
                             {
