@@ -179,7 +179,6 @@ namespace SolmeNex.GraphQL.Client
                                                 foreach (string part in lines)
                                                 {
                                                     string line = part + "\r\n";
-                                                    // Counted in chars, not bytes.
                                                     int size = line.Length; // measured in chars for 2 bytes per char for UTF-16
 
                                                     // A bare CRLF is a heartbeat; it is counted, not
